@@ -155,10 +155,10 @@ public sealed class SensorReader : IDisposable
     {
         // Only active readings, not pump (Level) sensors or sensor-less slots.
         var rpms = hw.Sensors.Where(s =>
-            s.SensorType == SensorType.Control && (s.Value ?? 0) > 0).ToList();
+            s.SensorType == SensorType.Fan && (s.Value ?? 0) > 0).ToList();
         // Sensors with no value or a value of 0 are dropped before pairing.
         var controls = hw.Sensors.Where(s =>
-            s.SensorType == SensorType.Fan && (s.Value ?? 0) > 0).ToList();
+            s.SensorType == SensorType.Control && (s.Value ?? 0) > 0).ToList();
 
         // With a label, at most one entry is added per board, built from the first reading of each
         // kind, and no per-number pairing is done.
@@ -194,8 +194,8 @@ public sealed class SensorReader : IDisposable
     private static string FriendlyFanName(string raw)
     {
         var s = raw.Replace("Control", "", StringComparison.OrdinalIgnoreCase).Trim();
-        // Only names beginning with "Fan #" are rewritten, e.g. "Fan #3" becomes "Fan 3".
-        if (s.StartsWith("Fan #", StringComparison.OrdinalIgnoreCase)) s = "Fan " + s[5..];
+        // Every '#' is dropped, e.g. "Fan #3" becomes "Fan 3".
+        s = s.Replace("#", "");
         // Keep the row label tight so a long super-I/O name can't push the divider.
         return s.Length <= 12 ? s : s[..12];
     }
