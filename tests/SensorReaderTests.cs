@@ -110,7 +110,7 @@ public class SensorReaderTests
     [Fact]
     public void ReopenFindsHardwareThatAppearedSinceOpen()
     {
-        var root = Tree(Stat, Mem);
+        Tree(Stat, Mem);
         using var reader = new SensorReader();
         reader.Read();
         Tree([Stat, Mem, .. Chip("hwmon0", "nzxt", "fan1_input=2000")]);
