@@ -7,7 +7,7 @@ public sealed record Vitals(
     float? RamUsage, float? RamUsed, float? RamTotal,
     IReadOnlyList<FanReading> Fans, bool DriverInstalled, string? Error)
 {
-    /// <summary>No readings, no fans, no error; a failed read adds its error and makes no claim about the driver.</summary>
+    /// <summary>No readings, no fans, no error. DriverInstalled is true, so a failed read shows its error and no driver warning.</summary>
     public static readonly Vitals Empty = new(null, null, null, null, null, null, null, null, null, null, [], true, null);
 }
 
