@@ -64,7 +64,7 @@ public sealed class SensorReader : IDisposable
             _computer.Accept(_visitor);
 
             float? cpuTemp = null, cpuUsage = null, cpuPower = null;
-            float? gpuTemp = null, gpuUsage = null, gpuPower = null, dGpuPower = null;
+            float? gpuTemp = null, gpuUsage = null, gpuPower = null, gpuPowerLimit = null;
             float? ramUsage = null, ramUsed = null, ramAvail = null;
             var fans = new List<FanReading>();
 
@@ -102,7 +102,7 @@ public sealed class SensorReader : IDisposable
                             gpuTemp = temp ?? gpuTemp;
                             gpuUsage = usage ?? gpuUsage;
                             gpuPower = power ?? gpuPower;
-                            dGpuPower = lim ?? dGpuPower;
+                            gpuPowerLimit = lim ?? gpuPowerLimit;
                         }
                         // GPU fans (and any fans sitting under it)
                         CollectFans(hw, "GPU", fans);
@@ -139,7 +139,7 @@ public sealed class SensorReader : IDisposable
                 ? ramUsed + ramAvail
                 : (float?)null;
 
-            return new Vitals(cpuTemp, cpuUsage, cpuPower, gpuTemp, gpuUsage, gpuPower, dGpuPower,
+            return new Vitals(cpuTemp, cpuUsage, cpuPower, gpuTemp, gpuUsage, gpuPower, gpuPowerLimit,
                 ramUsage, ramUsed, ramTotal, fans, DriverInstalled, null);
         }
         catch (Exception ex)
