@@ -137,7 +137,7 @@ public sealed class SensorReader : IDisposable
             // A total is given only when both parts are known, e.g. used 12 + available 20 = 32.
             var ramTotal = ramUsed is not null && ramAvail is not null
                 ? ramUsed + ramAvail
-                : (float?)null;
+                : null;
 
             return new Vitals(cpuTemp, cpuUsage, cpuPower, gpuTemp, gpuUsage, gpuPower, gpuPowerLimit,
                 ramUsage, ramUsed, ramTotal, fans, DriverInstalled, null);
